@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+
+namespace MultiLaunch
+{
+    /// <summary>
+    /// One client session: a handshake, then a loop of 2-byte command codes each followed by a
+    /// length-prefixed encrypted string.
+    /// </summary>
+    public class NetworkConnection
+    {
+        private readonly NetworkListener _networkListener;
+        private readonly TcpClient _tcpClient;
+        private readonly NetworkStream _networkStream;
+        private readonly BinaryReader _reader;
+        private readonly BinaryWriter _writer;
+        private readonly byte[] _readBuffer;
+        private bool _connected;
+
+        public NetworkConnection(NetworkListener networkListener, TcpClient tcpClient)
+        {
+            _networkListener = networkListener;
+            _tcpClient = tcpClient;
+            _networkStream = _tcpClient.GetStream();
+            _reader = new BinaryReader(_networkStream, Encoding.UTF8);
+            _writer = new BinaryWriter(_networkStream, Encoding.UTF8);
+
+            // buffer to read from socket
+            _readBuffer = new byte[2];
+        }
+
+        public BinaryWriter Writer => _writer;
+
+        public void Start()
+        {
+            try
+            {
+                _networkListener.OnClientConnected(_tcpClient.Client.RemoteEndPoint?.ToString());
+
+                var tries = 0;
+                // Sends 9222 and expects it echoed, giving up after 10 mismatched replies; a
+                // mismatch consumes one Int16 from the client each try.
+                while (tries < 10)
+                {
+                    _writer.Write((short)9222);
+                    _writer.Flush();
+                    if (_reader.ReadInt16() == 9222)
+                    {
+                        break;
+                    }
+
+                    tries++;
+                }
+
+                if (tries >= 10)
+                {
+                    return;
+                }
+
+                _connected = true;
+
+                // read from client
+                _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, this);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public void Close()
+        {
+            try
+            {
+                _connected = false;
+                _reader?.Close();
+                _writer?.Close();
+                _networkStream?.Close();
+                _tcpClient?.Close();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// A fresh Crypt per callback means its replay set covers only that call, not the whole
+        /// connection.
+        /// </summary>
+        private void ReadCallback(IAsyncResult asyncResult)
+        {
+            var crypt = new Crypt();
+            int bytesRead;
+            try
+            {
+                bytesRead = _networkStream.EndRead(asyncResult);
+            }
+            catch
+            {
+                bytesRead = 0;
+            }
+
+            var connected = _tcpClient.IsConnected();
+            // Treats the socket as closed only when nothing was read and polling also reports it
+            // gone.
+            if (bytesRead == 0 && !connected)
+            {
+                Close();
+                return;
+            }
+
+            // A short read of one byte is treated as an unknown code and ignored.
+            var code = bytesRead == 2 ? BitConverter.ToInt16(_readBuffer, 0) : (short)0;
+            switch (code)
+            {
+                case 30582:
+                    {
+                        // read message from client
+                        var encryptedMessage = _reader.ReadString();
+                        var message = crypt.DecryptString(encryptedMessage, _networkListener.Token);
+                        // 30583 acknowledges receipt; then 9222 means the program was started and
+                        // 30584 means the name was unknown or did not decrypt.
+                        _writer.Write((short)30583);
+                        if (_networkListener.OnMessageReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), message))
+                        {
+                            // Done
+                            _writer.Write((short)9222);
+                        }
+                        else
+                        {
+                            // Unknown (or invalid) message
+                            _writer.Write((short)30584);
+                        }
+
+                        _writer.Flush();
+                        break;
+                    }
+
+                case 30585:
+                    {
+                        // read request from client
+                        var encryptedRequest = _reader.ReadString();
+                        var request = crypt.DecryptString(encryptedRequest, _networkListener.Token);
+                        // An empty result covers both decrypt failure and an empty request; the
+                        // client gets 30584 and no reply string.
+                        if (string.IsNullOrWhiteSpace(request))
+                        {
+                            _writer.Write((short)30584);
+                            break;
+                        }
+
+                        _writer.Write((short)30583);
+                        var reply = _networkListener.OnRequestReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), request);
+                        // Done, now handle reply
+                        _writer.Write((short)30585);
+                        // The reply is encrypted under the same token, so the client needs it to
+                        // read the answer.
+                        _writer.Write(crypt.EncryptString(reply, _networkListener.Token));
+                        _writer.Flush();
+                        break;
+                    }
+            }
+
+            // More reads
+            _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, this);
+        }
+    }
+}

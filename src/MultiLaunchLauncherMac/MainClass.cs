@@ -1,0 +1,14 @@
+using AppKit;
+
+namespace MultiLaunchLauncherMac
+{
+    class MainClass
+    {
+        static void Main(string[] args)
+        {
+            // Init must run before Main starts the Cocoa event loop.
+            NSApplication.Init();
+            NSApplication.Main(args);
+        }
+    }
+}
