@@ -80,20 +80,23 @@ namespace AppKit
 
         /// <summary>
         /// Loads the nib named by Info.plist's NSMainNibFile, then runs the event loop until the
-        /// end of input.
+        /// end of input, which ends the program.
         /// </summary>
         public static void Main(string[] args)
         {
             Init();
             var nib = NSBundle.MainBundle.InfoDictionary["NSMainNibFile"].ToString();
             LoadNib(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, nib + ".xib"));
+            SharedApplication.Print();
             string line;
-            do
+            while ((line = Console.ReadLine()) != null)
             {
+                SharedApplication.Handle(line.Trim());
                 SharedApplication.Print();
-                line = Console.ReadLine();
             }
-            while (line != null && SharedApplication.Handle(line.Trim()));
+
+            // As when Cocoa's event loop ends, the program ends with it, whatever threads remain.
+            Environment.Exit(0);
         }
 
         public nint BeginModalSession(NSWindow window)
@@ -197,7 +200,7 @@ namespace AppKit
         /// A number activates that menu item; Identifier=value sets a field of the top window (a
         /// combo box's item is picked and raises SelectionChanged); a title presses that button.
         /// </summary>
-        private bool Handle(string line)
+        private void Handle(string line)
         {
             var menu = NSStatusBar.SystemStatusBar.Items.FirstOrDefault(s => s.Menu != null)?.Menu;
             if (int.TryParse(line, out var number))
@@ -207,12 +210,12 @@ namespace AppKit
                     menu.ItemAt(number - 1).Activate();
                 }
 
-                return true;
+                return;
             }
 
             if (_sessions.Count == 0)
             {
-                return true;
+                return;
             }
 
             var views = _sessions.Last().Window.ContentView.Subviews;
@@ -221,12 +224,11 @@ namespace AppKit
             {
                 var field = views.OfType<NSTextField>().FirstOrDefault(f => f.Identifier == line.Substring(0, equals));
                 field?.Pick(line.Substring(equals + 1));
-                return true;
+                return;
             }
 
             var button = views.OfType<NSButton>().FirstOrDefault(b => b.Title == line);
             button?.Press();
-            return true;
         }
     }
 
