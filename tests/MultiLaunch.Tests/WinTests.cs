@@ -97,12 +97,15 @@ namespace MultiLaunch.Tests
         }
 
         /// <summary>
-        /// Keeps the message loop turning until the condition holds.
+        /// Keeps the message loop turning until the condition holds, and half a second more for
+        /// what other threads posted to it.
         /// </summary>
         public void Pump(Func<bool> condition)
         {
-            for (var i = 0; i < 200 && !condition(); i++)
+            var settled = 0;
+            for (var i = 0; i < 200 && settled < 10; i++)
             {
+                settled = condition() ? settled + 1 : 0;
                 Application.DoEvents();
                 Thread.Sleep(50);
             }
