@@ -198,7 +198,7 @@ namespace MultiLaunch.Tests
             mac.Type("Close");
             var output = mac.Exit();
             Assert.Contains("== Window: About ==\n  MultiLaunch\n  Copyright 2021 by Software Melsarex\n  Version 1.0\n", output);
-            Assert.Equal(new[] {"http://www.softwareandina.com/MultiLaunch", "http://www.softwareandina.com/Support"}, File.ReadAllLines(opened));
+            Assert.Equal(new[] {"http://www.softwareandina.com/MultiLaunch", "http://www.softwareandina.com/Support"}, File.ReadAllLines(opened).OrderBy(l => l));
         }
 
         [Fact]
