@@ -123,6 +123,7 @@ namespace AppKit
             var elements = XDocument.Load(path).Root.Element("objects").Elements().ToList();
             foreach (var element in elements)
             {
+                var id = (string)element.Attribute("id");
                 var customClass = (string)element.Attribute("customClass");
                 if (element.Name == "menu")
                 {
@@ -132,15 +133,15 @@ namespace AppKit
                         menu.AddItem(new NSMenuItem((string)item.Attribute("title")));
                     }
 
-                    objects[(string)element.Attribute("id")] = menu;
+                    objects[id] = menu;
                 }
                 else if (customClass == nameof(NSApplication))
                 {
-                    objects[(string)element.Attribute("id")] = SharedApplication;
+                    objects[id] = SharedApplication;
                 }
                 else if (customClass != null)
                 {
-                    objects[(string)element.Attribute("id")] = (NSObject)Activator.CreateInstance(registered[customClass], true);
+                    objects[id] = (NSObject)Activator.CreateInstance(registered[customClass], true);
                 }
             }
 

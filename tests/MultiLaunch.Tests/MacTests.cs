@@ -83,6 +83,7 @@ namespace MultiLaunch.Tests
 
     public class MacTests
     {
+        private const string Prompt = "\nType a menu number, Identifier=value or a button's title:\n";
         private const string Menu = "  1. Exit\n  ---\n  3. About...\n  4. Token...\n  5. Notifications\n  ---\n  7. New Program...\n  8. Delete Program...\n  ---\n";
 
         [Fact]
@@ -113,7 +114,7 @@ namespace MultiLaunch.Tests
                     "== Alert: Program \"/nowhere.app\" does not exist ==",
                     "== Alert: A program named MultiLaunchTest has already been defined =="
                 }, alerts);
-                Assert.EndsWith(Menu + "  10. MultiLaunchTest\nType a menu number, Identifier=value or a button's title:\n", output);
+                Assert.EndsWith(Menu + "  10. MultiLaunchTest" + Prompt, output);
                 Assert.Equal(app, Files.Read(mac.Home).Executables.Single().Exe);
             }
             finally
@@ -133,7 +134,7 @@ namespace MultiLaunch.Tests
             Assert.Contains("== Alert: Please choose a program to remove ==", output);
             Assert.Contains("  10. A\n  11. B\n", output);
             Assert.Contains(Menu + "  10. B\nType", output);
-            Assert.EndsWith(Menu + "  10. No programs defined\nType a menu number, Identifier=value or a button's title:\n", output);
+            Assert.EndsWith(Menu + "  10. No programs defined" + Prompt, output);
             Assert.Empty(Files.Read(mac.Home).Executables);
         }
 
@@ -168,7 +169,7 @@ namespace MultiLaunch.Tests
 
             var output = mac.Exit();
             Assert.Contains("  5. [x] Notifications\n", output);
-            Assert.EndsWith(Menu + "  10. Touch\nType a menu number, Identifier=value or a button's title:\n", output);
+            Assert.EndsWith(Menu + "  10. Touch" + Prompt, output);
             var notifications = output.Split('\n').Where(l => l.StartsWith("Notification: Received from 127.0.0.1:")).ToArray();
             Assert.Equal(3, notifications.Length);
             Assert.EndsWith(": Client connected", notifications[0]);

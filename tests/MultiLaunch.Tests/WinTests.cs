@@ -192,8 +192,9 @@ namespace MultiLaunch.Tests
                     tray.Click("New Program...", form =>
                     {
                         var list = form.Controls.OfType<ComboBox>().Single();
-                        Assert.Equal(new[] {"MultiLaunch Test", "Touch"}, list.Items.Cast<object>().Select(i => i.ToString()).Where(n => n == "Touch" || n.StartsWith("MultiLaunch")));
-                        list.SelectedIndex = list.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Touch");
+                        var names = list.Items.Cast<object>().Select(i => i.ToString()).ToList();
+                        Assert.Equal(new[] {"MultiLaunch Test", "Touch"}, names.Where(n => n == "Touch" || n.StartsWith("MultiLaunch")));
+                        list.SelectedIndex = names.IndexOf("Touch");
                         Assert.Equal(new[] {"Touch", "/bin/touch", "/tmp/touched"}, new[] {Box(form, 0).Text, Box(form, 1).Text, Box(form, 2).Text});
                         Box(form, 1).Text = "";
                         Ok(form);
