@@ -50,7 +50,7 @@ namespace MultiLaunch
 
         /// <summary>
         /// With no saved token a new one is generated and notifications are off. If decryption
-        /// fails the token becomes empty, and duplicate saved names make Add throw.
+        /// fails a new token is generated too, and duplicate saved names make Add throw.
         /// </summary>
         public void Start(Func<LauncherSettings> getSettings, Action<LauncherSettings> saveSettings)
         {
@@ -65,8 +65,13 @@ namespace MultiLaunch
             else
             {
                 // The saved token is encrypted with the machine's MAC address, so settings copied
-                // to another machine decrypt to an empty token.
+                // to another machine decrypt to an empty token, which is replaced by a new one.
                 token = _crypt.DecryptString(launcherSettings.Token, _crypt.FixedPassword());
+                if (string.IsNullOrEmpty(token))
+                {
+                    token = _crypt.GeneratePassword();
+                }
+
                 foreach (var executable in launcherSettings.Executables)
                 {
                     _programs.Add(executable.Name, new Program(executable.Exe, executable.Args));
@@ -176,7 +181,7 @@ namespace MultiLaunch
 
             StartingProgram?.Invoke(this, new LauncherEventArgs(args.RemoteEndPoint, args.Message));
             // UseShellExecute lets the executable be any path or document the shell can open.
-            Process.Start(new ProcessStartInfo(_programs[args.Message].Executable, _programs[args.Message].Args) {UseShellExecute = true});
+            Process.Start(new ProcessStartInfo(_programs[args.Message].Executable, _programs[args.Message].Args) {UseShellExecute = true})?.Dispose();
         }
 
         private void NetworkListener_ClientConnected(object sender, LauncherEventArgs args)

@@ -56,6 +56,7 @@ namespace MultiLaunch
 
                 if (tries >= 10)
                 {
+                    Close();
                     return;
                 }
 
@@ -66,6 +67,7 @@ namespace MultiLaunch
             }
             catch (Exception)
             {
+                Close();
             }
         }
 
@@ -74,6 +76,7 @@ namespace MultiLaunch
             try
             {
                 _connected = false;
+                _networkListener.OnConnectionClosed(this);
                 _reader?.Close();
                 _writer?.Close();
                 _networkStream?.Close();
@@ -110,60 +113,73 @@ namespace MultiLaunch
                 return;
             }
 
-            // A short read of one byte is treated as an unknown code and ignored.
-            var code = bytesRead == 2 ? BitConverter.ToInt16(_readBuffer, 0) : (short)0;
-            switch (code)
+            try
             {
-                case 30582:
-                    {
-                        // read message from client
-                        var encryptedMessage = _reader.ReadString();
-                        var message = crypt.DecryptString(encryptedMessage, _networkListener.Token);
-                        // 30583 acknowledges receipt; then 9222 means the program was started and
-                        // 30584 means the name was unknown or did not decrypt.
-                        _writer.Write((short)30583);
-                        if (_networkListener.OnMessageReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), message))
-                        {
-                            // Done
-                            _writer.Write((short)9222);
-                        }
-                        else
-                        {
-                            // Unknown (or invalid) message
-                            _writer.Write((short)30584);
-                        }
+                // A code split over two reads gets its second byte here.
+                if (bytesRead == 1)
+                {
+                    bytesRead += _networkStream.Read(_readBuffer, 1, 1);
+                }
 
-                        _writer.Flush();
-                        break;
-                    }
-
-                case 30585:
-                    {
-                        // read request from client
-                        var encryptedRequest = _reader.ReadString();
-                        var request = crypt.DecryptString(encryptedRequest, _networkListener.Token);
-                        // An empty result covers both decrypt failure and an empty request; the
-                        // client gets 30584 and no reply string.
-                        if (string.IsNullOrWhiteSpace(request))
+                var code = bytesRead == 2 ? BitConverter.ToInt16(_readBuffer, 0) : (short)0;
+                switch (code)
+                {
+                    case 30582:
                         {
-                            _writer.Write((short)30584);
+                            // read message from client
+                            var encryptedMessage = _reader.ReadString();
+                            var message = crypt.DecryptString(encryptedMessage, _networkListener.Token);
+                            // 30583 acknowledges receipt; then 9222 means the program was started and
+                            // 30584 means the name was unknown or did not decrypt.
+                            _writer.Write((short)30583);
+                            if (_networkListener.OnMessageReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), message))
+                            {
+                                // Done
+                                _writer.Write((short)9222);
+                            }
+                            else
+                            {
+                                // Unknown (or invalid) message
+                                _writer.Write((short)30584);
+                            }
+
+                            _writer.Flush();
                             break;
                         }
 
-                        _writer.Write((short)30583);
-                        var reply = _networkListener.OnRequestReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), request);
-                        // Done, now handle reply
-                        _writer.Write((short)30585);
-                        // The reply is encrypted under the same token, so the client needs it to
-                        // read the answer.
-                        _writer.Write(crypt.EncryptString(reply, _networkListener.Token));
-                        _writer.Flush();
-                        break;
-                    }
-            }
+                    case 30585:
+                        {
+                            // read request from client
+                            var encryptedRequest = _reader.ReadString();
+                            var request = crypt.DecryptString(encryptedRequest, _networkListener.Token);
+                            // An empty result covers both decrypt failure and an empty request; the
+                            // client gets 30584 and no reply string.
+                            if (string.IsNullOrWhiteSpace(request))
+                            {
+                                _writer.Write((short)30584);
+                                break;
+                            }
 
-            // More reads
-            _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, this);
+                            _writer.Write((short)30583);
+                            var reply = _networkListener.OnRequestReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), request);
+                            // Done, now handle reply
+                            _writer.Write((short)30585);
+                            // The reply is encrypted under the same token, so the client needs it to
+                            // read the answer.
+                            _writer.Write(crypt.EncryptString(reply, _networkListener.Token));
+                            _writer.Flush();
+                            break;
+                        }
+                }
+
+                // More reads
+                _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, this);
+            }
+            catch (Exception)
+            {
+                // The client hung up or sent a cut-off message
+                Close();
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -14,7 +15,7 @@ namespace MultiLaunch
         private readonly TcpListener _listener;
         private bool _isRunning;
         private Thread _connectionThread;
-        private NetworkConnection _networkConnection;
+        private readonly List<NetworkConnection> _networkConnections = new List<NetworkConnection>();
 
         public NetworkListener()
         {
@@ -51,10 +52,14 @@ namespace MultiLaunch
                     break;
                 }
 
-                // Only the most recent connection is kept here, so Stop closes that one alone;
-                // earlier connections keep their own threads.
-                _networkConnection = new NetworkConnection(this, client);
-                _connectionThread = new Thread(_networkConnection.Start);
+                // Every open connection is kept here until it closes, so Stop can close them all.
+                var networkConnection = new NetworkConnection(this, client);
+                lock (_networkConnections)
+                {
+                    _networkConnections.Add(networkConnection);
+                }
+
+                _connectionThread = new Thread(networkConnection.Start);
                 _connectionThread.Start();
             }
         }
@@ -62,7 +67,21 @@ namespace MultiLaunch
         public void Stop()
         {
             _listener?.Stop();
-            _networkConnection?.Close();
+            lock (_networkConnections)
+            {
+                foreach (var networkConnection in _networkConnections.ToArray())
+                {
+                    networkConnection.Close();
+                }
+            }
+        }
+
+        internal void OnConnectionClosed(NetworkConnection networkConnection)
+        {
+            lock (_networkConnections)
+            {
+                _networkConnections.Remove(networkConnection);
+            }
         }
 
         /// <summary>

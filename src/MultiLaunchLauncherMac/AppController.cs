@@ -206,11 +206,16 @@ namespace MultiLaunchLauncherMac
         #region About dialog
 
         /// <summary>
-        /// Unlike the other dialog handlers this one does not check _session, and it overwrites any
-        /// session already open.
+        /// Like the other dialog handlers this one is ignored while a session is already open.
         /// </summary>
         private void AboutHandler(object sender, EventArgs args)
         {
+            if (_session != IntPtr.Zero)
+            {
+                // We're already in modal mode, so ignore this
+                return;
+            }
+
             _aboutBoxWindow = new NSWindow(new CGRect(0, 0, 340, 260), NSWindowStyle.Titled, NSBackingStore.Buffered, false)
             {
                 BackgroundColor = NSColor.ControlBackground
@@ -679,8 +684,9 @@ namespace MultiLaunchLauncherMac
                     return;
                 }
 
-                // The menu entry is found by title, so it has to match the worker's name exactly.
-                for (nint i = 0; i < MultiLaunchLauncherMac.Count; i++)
+                // The menu entry is found by title, so it has to match the worker's name exactly;
+                // the search starts from the end, where program entries follow the built-in ones.
+                for (nint i = MultiLaunchLauncherMac.Count - 1; i >= 0; i--)
                 {
                     var item = MultiLaunchLauncherMac.ItemAt(i);
                     if (item.Title != name)

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using IWshRuntimeLibrary;
+using File = System.IO.File;
 
 namespace MultiLaunch
 {
@@ -177,6 +178,7 @@ namespace MultiLaunch
                 deleteItemDialogWindow.Controls.Add(cancelButton);
                 inPopup = true;
                 deleteItemDialogWindow.ShowDialog();
+                deleteItemDialogWindow.Dispose();
             }
             
             strip.Items.Add("New Program...", null, showNewProgram);
@@ -373,6 +375,7 @@ namespace MultiLaunch
                 newItemDialogWindow.Controls.Add(cancelButton);
                 inPopup = true;
                 newItemDialogWindow.ShowDialog();
+                newItemDialogWindow.Dispose();
             }
 
             void showNoProgramsDefines() {
@@ -473,6 +476,7 @@ namespace MultiLaunch
                 tokenWindow.Controls.Add(okButton);
                 inPopup = true;
                 tokenWindow.ShowDialog();
+                tokenWindow.Dispose();
             }
 
             strip.Items.Add("About...", null, showAboutWindow);
@@ -589,6 +593,7 @@ namespace MultiLaunch
                 aboutWindow.Controls.Add(okButton);
                 inPopup = true;
                 aboutWindow.ShowDialog();
+                aboutWindow.Dispose();
             }
 
             strip.Items.Add(new ToolStripSeparator());

@@ -155,18 +155,23 @@ namespace MultiLaunch.Tests
         }
 
         [Fact]
-        public void ATokenThatDoesNotDecryptOnThisMachineBecomesEmpty()
+        public void ATokenThatDoesNotDecryptOnThisMachineIsReplacedAndSaved()
         {
             var settings = new LauncherSettings
             {
                 Token = new Crypt().EncryptString("token", "another machine"),
                 Executables = new List<Executable> {new Executable("Editor", "/bin/true", string.Empty)}
             };
+            string token = null;
             Run(settings, worker =>
             {
-                Assert.Equal(string.Empty, worker.Token);
+                token = worker.Token;
+                Assert.False(string.IsNullOrWhiteSpace(token));
                 Assert.Single(worker.GetPrograms());
             });
+
+            var crypt = new Crypt();
+            Assert.Equal(token, crypt.DecryptString(_saved.Last().Token, crypt.FixedPassword()));
         }
     }
 }

@@ -53,6 +53,16 @@ namespace MultiLaunch.Tests
             return Enumerable.Range(0, replies).Select(_ => _reader.ReadInt16()).ToArray();
         }
 
+        /// <summary>
+        /// Sends a code and the length of a string that never comes, then hangs up.
+        /// </summary>
+        public void SendCutOff(short code)
+        {
+            _writer.Write(code);
+            _writer.Write((byte)100);
+            _tcpClient.Close();
+        }
+
         public string Reply(string token) => new Crypt().DecryptString(_reader.ReadString(), token);
 
         public void Dispose() => _tcpClient.Close();

@@ -193,11 +193,12 @@ namespace MultiLaunch.Tests
         public void M7_AboutShowsNameCopyrightVersionAndOpensTheLinks()
         {
             var mac = new MacLauncher(Files.TempDir());
-            mac.Type("3", "Usage Instructions", "Support");
+            mac.Type("3", "3", "Usage Instructions", "Support");
             var opened = Path.Combine(mac.Home, "opened");
             Files.WaitFor(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
             mac.Type("Close");
             var output = mac.Exit();
+            Assert.EndsWith(Menu + "  10. No programs defined" + Prompt, output);
             Assert.Contains("== Window: About ==\n  MultiLaunch\n  Copyright 2021 by Software Melsarex\n  Version 1.0\n", output);
             Assert.Equal(new[] {"http://www.softwareandina.com/MultiLaunch", "http://www.softwareandina.com/Support"}, File.ReadAllLines(opened).OrderBy(l => l));
         }
@@ -206,6 +207,7 @@ namespace MultiLaunch.Tests
         public void M8_ExitStopsTheWorkerSavesTheSettingsWithTheVersionAndEnds()
         {
             var mac = new MacLauncher(Files.TempDir(), Files.Settings("token"));
+            new Client().SendCutOff(30582);
             using (new Client())
             {
             }
