@@ -175,7 +175,7 @@ namespace MultiLaunch
                 InvalidMessageReceived?.Invoke(this, new LauncherEventArgs(args.RemoteEndPoint, args.Message));
                 // Changing Message makes OnMessageReceived return false, which the client sees as
                 // code 30584.
-                args.Message = "[Not Found]";
+                args.Message = NetworkConstants.RESPONSE_NOT_FOUND;
                 return;
             }
 
@@ -195,15 +195,14 @@ namespace MultiLaunch
             // text back.
             switch (args.Message)
             {
-                case "Programs":
+                case NetworkConstants.REQUEST_PROGRAMS:
                     ProgramsRequested?.Invoke(this, new LauncherEventArgs(args.RemoteEndPoint, string.Empty));
-                    var names = JsonSerializer.Serialize(_programs.Keys);
-                    args.Message = names;
+                    args.Message = JsonSerializer.Serialize(_programs.Keys);
                     break;
 
-                case "Ping":
+                case NetworkConstants.REQUEST_PING:
                     PingRequested?.Invoke(this, new LauncherEventArgs(args.RemoteEndPoint, string.Empty));
-                    args.Message = "I am here!";
+                    args.Message = NetworkConstants.RESPONSE_PING;
                     break;
             }
         }

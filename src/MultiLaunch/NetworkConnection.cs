@@ -44,9 +44,9 @@ namespace MultiLaunch
                 // mismatch consumes one Int16 from the client each try.
                 while (tries < 10)
                 {
-                    _writer.Write((short)9222);
+                    _writer.Write(NetworkConstants.ACK);
                     _writer.Flush();
-                    if (_reader.ReadInt16() == 9222)
+                    if (_reader.ReadInt16() == NetworkConstants.ACK)
                     {
                         break;
                     }
@@ -124,30 +124,30 @@ namespace MultiLaunch
                 var code = bytesRead == 2 ? BitConverter.ToInt16(_readBuffer, 0) : (short)0;
                 switch (code)
                 {
-                    case 30582:
+                    case NetworkConstants.MSG:
                         {
                             // read message from client
                             var encryptedMessage = _reader.ReadString();
                             var message = crypt.DecryptString(encryptedMessage, _networkListener.Token);
                             // 30583 acknowledges receipt; then 9222 means the program was started and
                             // 30584 means the name was unknown or did not decrypt.
-                            _writer.Write((short)30583);
+                            _writer.Write(NetworkConstants.RCV);
                             if (_networkListener.OnMessageReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), message))
                             {
                                 // Done
-                                _writer.Write((short)9222);
+                                _writer.Write(NetworkConstants.ACK);
                             }
                             else
                             {
                                 // Unknown (or invalid) message
-                                _writer.Write((short)30584);
+                                _writer.Write(NetworkConstants.ERR);
                             }
 
                             _writer.Flush();
                             break;
                         }
 
-                    case 30585:
+                    case NetworkConstants.REQ:
                         {
                             // read request from client
                             var encryptedRequest = _reader.ReadString();
@@ -156,14 +156,14 @@ namespace MultiLaunch
                             // client gets 30584 and no reply string.
                             if (string.IsNullOrWhiteSpace(request))
                             {
-                                _writer.Write((short)30584);
+                                _writer.Write(NetworkConstants.ERR);
                                 break;
                             }
 
-                            _writer.Write((short)30583);
+                            _writer.Write(NetworkConstants.RCV);
                             var reply = _networkListener.OnRequestReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), request);
                             // Done, now handle reply
-                            _writer.Write((short)30585);
+                            _writer.Write(NetworkConstants.REQ);
                             // The reply is encrypted under the same token, so the client needs it to
                             // read the answer.
                             _writer.Write(crypt.EncryptString(reply, _networkListener.Token));

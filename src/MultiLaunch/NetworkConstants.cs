@@ -6,7 +6,7 @@ namespace MultiLaunch
         /// PORT and MSG share a value; RCV, ERR and REQ follow it at +1, +2 and +3.
         /// </summary>
         public const short PORT = 30582; // MyPort "remote" number
-        public const short ACK = 09222;
+        public const short ACK = 9222;
         public const short MSG = 30582; // MyPort "remote" number
         public const short RCV = 30583; // MyPort + 1
         public const short ERR = 30584; // MyPort + 2

@@ -19,7 +19,7 @@ namespace MultiLaunch
 
         public NetworkListener()
         {
-            _listener = new TcpListener(IPAddress.Any, 30582);
+            _listener = new TcpListener(IPAddress.Any, NetworkConstants.PORT);
         }
 
         public event EventHandler<LauncherEventArgs> ClientConnected;
@@ -90,9 +90,9 @@ namespace MultiLaunch
         /// </summary>
         internal bool OnMessageReceived(string remoteEndPoint, string message)
         {
-            var newEvent = MessageReceived;
+            var handler = MessageReceived;
             var args = new LauncherEventArgs(remoteEndPoint, message);
-            newEvent?.Invoke(this, args);
+            handler?.Invoke(this, args);
 
             return args.Message == message;
         }
@@ -108,14 +108,14 @@ namespace MultiLaunch
         /// </summary>
         internal string OnRequestReceived(string remoteEndPoint, string message)
         {
-            var newEvent = RequestReceived;
-            if (newEvent == null)
+            var handler = RequestReceived;
+            if (handler == null)
             {
                 return string.Empty;
             }
 
             var args = new LauncherEventArgs(remoteEndPoint, message);
-            newEvent.Invoke(this, args);
+            handler.Invoke(this, args);
 
             return args.Message;
         }

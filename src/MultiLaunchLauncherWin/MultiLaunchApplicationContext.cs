@@ -67,7 +67,7 @@ namespace MultiLaunch
             _launcherWorker.StoppedListening += (object? sender, LauncherEventArgs args) => {
                 // This warning is always shown, even when notifications are turned off, because it
                 // means the listener is not running at all.
-                _trayIcon.ShowBalloonTip(1000, "Not Listening", $"Not listening on port {30582}.  Is it being used?", ToolTipIcon.Warning);
+                _trayIcon.ShowBalloonTip(1000, "Not Listening", $"Not listening on port {NetworkConstants.PORT}.  Is it being used?", ToolTipIcon.Warning);
             };
             string GetSettingsFile() {
                 // The settings file lives in the user's home folder, built from HOMEDRIVE and
