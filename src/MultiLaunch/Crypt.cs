@@ -45,7 +45,7 @@ namespace MultiLaunch
 
         public string GeneratePassword()
         {
-            return ToBase36(RandonLong(RANDOM_LOW, RANDOM_HIGH));
+            return ToBase36(RandomLong(RANDOM_LOW, RANDOM_HIGH));
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace MultiLaunch
         }
 
         /// <summary>
-        /// Zero yields an empty string because the loop never runs; RandonLong never returns zero
+        /// Zero yields an empty string because the loop never runs; RandomLong never returns zero
         /// since its minimum is positive.
         /// </summary>
         private string ToBase36(long input)
@@ -174,19 +174,19 @@ namespace MultiLaunch
 
         private long FromBase36(string input)
         {
-            var absInput = input.ToLower();
+            var lowerInput = input.ToLower();
             long result = 0;
             var index = 0;
-            for (var loop = absInput.Length - 1; loop >= 0; loop--)
+            for (var loop = lowerInput.Length - 1; loop >= 0; loop--)
             {
-                result += BASE36_CHARS.IndexOf(absInput[loop]) * (long)Math.Pow(36, index);
+                result += BASE36_CHARS.IndexOf(lowerInput[loop]) * (long)Math.Pow(36, index);
                 index++;
             }
 
             return result;
         }
 
-        private long RandonLong(long min, long max)
+        private long RandomLong(long min, long max)
         {
             var buf = new byte[8];
             using (var random = RandomNumberGenerator.Create())
@@ -194,8 +194,8 @@ namespace MultiLaunch
                 random.GetBytes(buf);
             }
 
-            // Keeps the result in [min, max): with max - min = 3656158380 and so on, modulo then
-            // Math.Abs gives 0..range-1, and adding min shifts it up.
+            // Keeps the result in [min, max): modulo max - min, then Math.Abs, gives 0..range-1, and
+            // adding min shifts it up.
             return Math.Abs(BitConverter.ToInt64(buf, 0) % (max - min)) + min;
         }
 
@@ -219,8 +219,8 @@ namespace MultiLaunch
                 using (var encrypter = aes.CreateEncryptor(cryptKey, iv))
                 using (var cipherStream = new MemoryStream())
                 {
-                    using (var crytoStream = new CryptoStream(cipherStream, encrypter, CryptoStreamMode.Write))
-                    using (var binaryWriter = new BinaryWriter(crytoStream))
+                    using (var cryptoStream = new CryptoStream(cipherStream, encrypter, CryptoStreamMode.Write))
+                    using (var binaryWriter = new BinaryWriter(cryptoStream))
                     {
                         binaryWriter.Write(textBytes);
                     }
@@ -232,19 +232,19 @@ namespace MultiLaunch
             // The MAC covers payload, IV and ciphertext, which are flushed to the stream before
             // hashing so ToArray sees all of them.
             using (var hash = new HMACSHA256(authKey))
-            using (var encrypMessage = new MemoryStream())
+            using (var encryptedMessage = new MemoryStream())
             {
-                using (var binaryWriter = new BinaryWriter(encrypMessage))
+                using (var binaryWriter = new BinaryWriter(encryptedMessage))
                 {
                     binaryWriter.Write(payload);
                     binaryWriter.Write(iv);
                     binaryWriter.Write(cipherText);
                     binaryWriter.Flush();
-                    var hashBytes = hash.ComputeHash(encrypMessage.ToArray());
+                    var hashBytes = hash.ComputeHash(encryptedMessage.ToArray());
                     binaryWriter.Write(hashBytes);
                 }
 
-                return encrypMessage.ToArray();
+                return encryptedMessage.ToArray();
             }
         }
 
