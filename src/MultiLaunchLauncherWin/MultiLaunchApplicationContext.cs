@@ -23,12 +23,12 @@ namespace MultiLaunch
         /// <summary>
         /// Returns only the program names, in GetPrograms order, for the delete dialog's list.
         /// </summary>
-        private string[] GetSettingsItems() {
-            List<string> settingsItems = new List<string>();
+        private string[] GetProgramNames() {
+            List<string> programNames = new List<string>();
             foreach(var (name, exe, args) in _launcherWorker.GetPrograms()) {
-                settingsItems.Add(name);
+                programNames.Add(name);
             }
-            return settingsItems.ToArray();
+            return programNames.ToArray();
         }
 
         public MultiLaunchApplicationContext()
@@ -82,8 +82,7 @@ namespace MultiLaunch
                     return null;
                 }
                 var settingsJson = File.ReadAllText(settingsFile);
-                var settings = JsonSerializer.Deserialize<LauncherSettings>(settingsJson);
-                return settings;
+                return JsonSerializer.Deserialize<LauncherSettings>(settingsJson);
             }
             void SaveSettings(LauncherSettings launcherSettings) {
                 var settingsFile = GetSettingsFile();
@@ -99,10 +98,10 @@ namespace MultiLaunch
             // index 0, so this separator keeps them apart from the command items added below.
             strip.Items.Add(new ToolStripSeparator());
 
-            strip.Items.Add("Delete Program...", null, doDeleteProgram);
+            strip.Items.Add("Delete Program...", null, showDeleteProgram);
             
             // Delete a menu item
-            void doDeleteProgram(Object? sender, EventArgs args) {
+            void showDeleteProgram(Object? sender, EventArgs args) {
                 if(inPopup) {
                     return;
                 }
@@ -132,7 +131,7 @@ namespace MultiLaunch
                     Top = 15,
                     DropDownStyle = ComboBoxStyle.DropDownList,
                 };
-                programList.Items.AddRange(GetSettingsItems());
+                programList.Items.AddRange(GetProgramNames());
                 var okButton = new Button {
                     Width = 80,
                     Height = 30,
@@ -159,7 +158,7 @@ namespace MultiLaunch
                         }
                     }
                     // Re-adds the placeholder if this deletion removed the last program.
-                    showNoProgramsDefines();
+                    showNoProgramsDefined();
                     deleteItemDialogWindow.Close();
                 };
                 var cancelButton = new Button {
@@ -190,14 +189,13 @@ namespace MultiLaunch
             {
                 WshShell shell = new WshShell();
                 var results = new List<Executable>();
-                var leaves = LeafDirs(startPath);
-                foreach(var leaf in leaves) {
+                foreach(var linkFile in LinkFiles(startPath)) {
                     // CreateShortcut on an existing .lnk path loads that shortcut's properties.
                     // Shortcuts whose TargetPath is blank are skipped.
-                    IWshShortcut link = (IWshShortcut) shell.CreateShortcut(leaf);
+                    IWshShortcut link = (IWshShortcut) shell.CreateShortcut(linkFile);
                     if(!string.IsNullOrWhiteSpace(link.TargetPath)) {
                         var exe = new Executable();
-                        exe.Name = Path.GetFileNameWithoutExtension(leaf);
+                        exe.Name = Path.GetFileNameWithoutExtension(linkFile);
                         exe.Exe = link.TargetPath;
                         exe.Args = link.Arguments;
                         results.Add(exe);
@@ -207,11 +205,11 @@ namespace MultiLaunch
 
                 // Recurses depth-first and returns the paths of .lnk files, not directories. Files
                 // in nested folders come before the files in path itself.
-                static List<string> LeafDirs(string path) {
+                static List<string> LinkFiles(string path) {
                     var results = new List<string>();
                     var dirs = Directory.GetDirectories(path);
                     foreach(var dir in dirs) {
-                        results.AddRange(LeafDirs(dir));
+                        results.AddRange(LinkFiles(dir));
                     }
                     results.AddRange(Directory.GetFiles(path, "*.lnk"));
                     return results;
@@ -260,7 +258,7 @@ namespace MultiLaunch
                     Top = 15,
                     DropDownStyle = ComboBoxStyle.DropDownList,
                 };
-                var label1 = new Label {
+                var nameLabel = new Label {
                     Width = 92,
                     Height = 24,
                     Left = 15,
@@ -274,7 +272,7 @@ namespace MultiLaunch
                     Left = 107,
                     Top = 46
                 };
-                var label2 = new Label {
+                var pathLabel = new Label {
                     Width = 92,
                     Height = 24,
                     Left = 15,
@@ -288,7 +286,7 @@ namespace MultiLaunch
                     Left = 107,
                     Top = 75
                 };
-                var label3 = new Label {
+                var argsLabel = new Label {
                     Width = 92,
                     Height = 24,
                     Left = 15,
@@ -331,8 +329,7 @@ namespace MultiLaunch
                     }
                     // AddProgram returns false when the name is already defined, and the dialog
                     // stays open so the user can pick another name.
-                    var added = _launcherWorker.AddProgram(name, path, progargs);
-                    if(!added) {
+                    if(!_launcherWorker.AddProgram(name, path, progargs)) {
                         MessageBox.Show($"A program named {name} has already been defined", "Duplicate program", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
@@ -340,7 +337,7 @@ namespace MultiLaunch
                     strip.Items.Insert(0, new ToolStripMenuItem(name, null, launchProgram));
                     // Removes the placeholder now that at least one program exists. It looks the
                     // placeholder up by its Name, "NoProgramsDefined".
-                    hideNoProgramsDefines();
+                    hideNoProgramsDefined();
                     newItemDialogWindow.Close();
                 };
                 var cancelButton = new Button {
@@ -365,11 +362,11 @@ namespace MultiLaunch
                 };
                 newItemDialogWindow.Controls.Add(itemLabel);
                 newItemDialogWindow.Controls.Add(programList);
-                newItemDialogWindow.Controls.Add(label1);
+                newItemDialogWindow.Controls.Add(nameLabel);
                 newItemDialogWindow.Controls.Add(programName);
-                newItemDialogWindow.Controls.Add(label2);
+                newItemDialogWindow.Controls.Add(pathLabel);
                 newItemDialogWindow.Controls.Add(programPath);
-                newItemDialogWindow.Controls.Add(label3);
+                newItemDialogWindow.Controls.Add(argsLabel);
                 newItemDialogWindow.Controls.Add(programArgs);
                 newItemDialogWindow.Controls.Add(okButton);
                 newItemDialogWindow.Controls.Add(cancelButton);
@@ -378,18 +375,16 @@ namespace MultiLaunch
                 newItemDialogWindow.Dispose();
             }
 
-            void showNoProgramsDefines() {
+            void showNoProgramsDefined() {
                 if(_launcherWorker.GetPrograms().Count > 0) {
                     return;
                 }
-                var items = strip.Items;
-                var index = 0;
                 var item = new ToolStripMenuItem("No programs defined");
                 item.Name = "NoProgramsDefined";
                 item.Enabled = false;
-                items.Insert(index, item);
+                strip.Items.Insert(0, item);
             }
-            void hideNoProgramsDefines() {
+            void hideNoProgramsDefined() {
                 if(_launcherWorker.GetPrograms().Count == 0) {
                     return;
                 }
@@ -611,11 +606,10 @@ namespace MultiLaunch
                 if(menuItem == null) {
                     return;
                 }
-                var title = menuItem.Text;
                 // Looks the program up by the menu item's text, so each menu text must stay
                 // identical to its stored name.
-                var (name, args2) = _launcherWorker.GetProgram(title);
-                ProcessStartInfo startInfo = new ProcessStartInfo(name, args2) {
+                var (executable, programArgs) = _launcherWorker.GetProgram(menuItem.Text);
+                ProcessStartInfo startInfo = new ProcessStartInfo(executable, programArgs) {
                     UseShellExecute = true
                 };
                 // Any failure of the plain start is retried once with the "runas" verb. If the
@@ -631,9 +625,9 @@ namespace MultiLaunch
             // Order matters here. The placeholder is added only when no programs exist. Each saved
             // program is then inserted at index 0, so the menu lists them in the reverse of
             // GetPrograms order, all above the first separator.
-            showNoProgramsDefines();
-            foreach(var (title, name, args) in _launcherWorker.GetPrograms()) {
-                strip.Items.Insert(0, new ToolStripMenuItem(title, null, launchProgram));
+            showNoProgramsDefined();
+            foreach(var (name, _, _) in _launcherWorker.GetPrograms()) {
+                strip.Items.Insert(0, new ToolStripMenuItem(name, null, launchProgram));
             }
         }
     }
