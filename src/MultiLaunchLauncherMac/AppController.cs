@@ -32,7 +32,7 @@ namespace MultiLaunchLauncherMac
         [Outlet]
 	    NSMenu MultiLaunchLauncherMac { get; set; }
 
-        private NSStatusItem mStatusItem;
+        private NSStatusItem _statusItem;
 
         void ReleaseDesignerOutlets ()
         {
@@ -48,10 +48,10 @@ namespace MultiLaunchLauncherMac
         /// </summary>
         public override void AwakeFromNib()
         {
-            mStatusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(30);
-            mStatusItem.Menu = MultiLaunchLauncherMac;
-            mStatusItem.Image = NSImage.ImageNamed("MenuIcon.png");
-            mStatusItem.HighlightMode = true;
+            _statusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(30);
+            _statusItem.Menu = MultiLaunchLauncherMac;
+            _statusItem.Image = NSImage.ImageNamed("MenuIcon.png");
+            _statusItem.HighlightMode = true;
 
             // Handlers are attached before Start so events raised during start-up are not missed.
             _launcherWorker.ClientConnected += LauncherWorker_ClientConnected;
@@ -179,8 +179,7 @@ namespace MultiLaunchLauncherMac
                 return null;
 
             var json = File.ReadAllText(settingsFile);
-            var launcherSettings = JsonSerializer.Deserialize<MultiLaunch.LauncherSettings>(json);
-            return launcherSettings;
+            return JsonSerializer.Deserialize<MultiLaunch.LauncherSettings>(json);
         }
 
         private void SaveSettings(MultiLaunch.LauncherSettings launcherSettings)
@@ -585,12 +584,12 @@ namespace MultiLaunchLauncherMac
                 return appList;
             }
 
-            var apps1 = GetApps("/Applications");
-            apps1.AddRange(GetApps("/System/Applications"));
-            apps1.Sort();
+            var appPaths = GetApps("/Applications");
+            appPaths.AddRange(GetApps("/System/Applications"));
+            appPaths.Sort();
             List<NSObject> apps = new List<NSObject>();
-            foreach(var a in apps1)
-                apps.Add(new NSString(a));
+            foreach(var appPath in appPaths)
+                apps.Add(new NSString(appPath));
 
             return apps.ToArray();
         }
@@ -764,10 +763,10 @@ namespace MultiLaunchLauncherMac
             {
                 return;
             }
-            var programName = notification.Object as NSComboBox;
-            if (programName == null)
+            var programPath = notification.Object as NSComboBox;
+            if (programPath == null)
                 return;
-            foreach (var subview in programName.Superview.Subviews)
+            foreach (var subview in programPath.Superview.Subviews)
             {
                 NSTextField nameField = subview as NSTextField;
                 if (nameField == null)
@@ -779,7 +778,7 @@ namespace MultiLaunchLauncherMac
                     continue;
 
                 // Example: "/Applications/Safari.app" gives the name "Safari".
-                nameField.StringValue = Path.GetFileNameWithoutExtension(programName.SelectedValue.ToString());
+                nameField.StringValue = Path.GetFileNameWithoutExtension(programPath.SelectedValue.ToString());
                 return;
             }
             return;
